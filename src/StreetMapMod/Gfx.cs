@@ -155,7 +155,7 @@ namespace StreetMapMod
             return go.AddComponent<RectTransform>();
         }
 
-        public static Image Img(string name, Transform parent, Sprite s, Color c, float size)
+        public static Image Img(string name, Transform parent, Sprite s, Color c, float size = 0f)
         {
             var rt = Rect(name, parent);
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);

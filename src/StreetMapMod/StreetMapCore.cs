@@ -2,6 +2,8 @@ using System;
 using UnityEngine;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(StreetMapMod.StreetMapCore), "Street Map", "1.0.0", "EldeLio")]
+
 namespace StreetMapMod;
 
 // A little map in the corner of your screen.
