@@ -63,3 +63,10 @@ public static class Play
 
     static float F(Match m, int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
 }
+
+// Screen positions agree to a tenth of a pixel, as dump rounds them.
+public sealed class Near : System.Collections.Generic.IEqualityComparer<(float, float)>
+{
+    public bool Equals((float, float) a, (float, float) b) => Math.Abs(a.Item1 - b.Item1) <= 0.06f && Math.Abs(a.Item2 - b.Item2) <= 0.06f;
+    public int GetHashCode((float, float) a) => 0;
+}
