@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using MelonLoader;
 
-[assembly: MelonInfo(typeof(StreetMapMod.StreetMapCore), "Street Map", "1.0.0", "EldeLio")]
+[assembly: MelonInfo(typeof(StreetMapMod.StreetMapCore), "Street Map", "1.0.0", "Street Map developers")]
 
 namespace StreetMapMod;
 

@@ -42,7 +42,7 @@ namespace Game
 
         public void Do(string line)
         {
-            var w = Regex.Matches(line.Trim(), "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
+            var w = Words(line);
             if (w.Length == 0 || w[0].StartsWith("#")) return;
             float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
             bool On() => w.Length > 1 && w[1] == "on";
@@ -80,6 +80,10 @@ namespace Game
                 Console.WriteLine("? can't do that: " + line);
             }
         }
+
+        // Words, or "quoted words", of a line.
+        static string[] Words(string line)
+            => Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
 
         // One frame: input is set, then scroll views drag, the phone's back key, the mods, end-of-frame destroys.
         void Frame()
@@ -139,7 +143,7 @@ namespace Game
         void Load()
         {
             var lines = File.ReadAllLines(_town)
-                .Select(l => Regex.Matches(l.Split('#')[0], "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray())
+                .Select(l => Words(l.Split('#')[0]))
                 .Where(l => l.Length > 0).ToList();
             float F(string[] l, int i) => float.Parse(l[i], CultureInfo.InvariantCulture);
             Vector3 At(string[] l, int i) => new(F(l, i), 0, F(l, i + 1));

@@ -14,13 +14,11 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            SystemType = type; Name = name; Version = version; Author = author;
+            SystemType = type; Name = name;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     public abstract class MelonMod
@@ -98,7 +96,7 @@ namespace MelonLoader
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
         {
             var cat = GetCategory(identifier);
-            if (cat == null) Categories.Add(cat = new MelonPreferences_Category(identifier, display_name));
+            if (cat == null) Categories.Add(cat = new MelonPreferences_Category(identifier));
             return cat;
         }
 
@@ -133,7 +131,6 @@ namespace MelonLoader
                 foreach (var e in c.Entries) lines.Add($"{e.Identifier} = {e.Text}");
                 lines.Add("");
             }
-            Directory.CreateDirectory(Utils.MelonEnvironment.UserDataDirectory);
             File.WriteAllLines(FilePath, lines);
         }
     }
@@ -141,14 +138,13 @@ namespace MelonLoader
     public sealed class MelonPreferences_Category
     {
         internal readonly List<MelonPreferences_Entry> Entries = new();
-        internal MelonPreferences_Category(string id, string displayName) { Identifier = id; DisplayName = displayName; }
+        internal MelonPreferences_Category(string id) => Identifier = id;
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             if (Entries.FirstOrDefault(e => e.Identifier == identifier) is MelonPreferences_Entry<T> had) return had;
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Description = description, Value = default_value };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
             var saved = MelonPreferences.Saved(Identifier, identifier);
             if (saved != null) entry.Read(saved);
             Entries.Add(entry);
@@ -159,8 +155,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
-        public string Description { get; internal set; }
         internal abstract string Text { get; }
     }
 
@@ -190,6 +184,6 @@ namespace MelonLoader.Utils
 {
     public static class MelonEnvironment
     {
-        public static string UserDataDirectory => System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "UserData");
+        public static string UserDataDirectory => System.IO.Directory.CreateDirectory("UserData").FullName;
     }
 }

@@ -46,7 +46,6 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         internal static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Quaternion
@@ -89,7 +88,6 @@ namespace UnityEngine
         public static implicit operator Color32(Color c)
             => new(B(c.r), B(c.g), B(c.b), B(c.a));
         static byte B(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255f);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Color32
@@ -105,7 +103,6 @@ namespace UnityEngine
         public float xMin => x;
         public float yMin => y;
         public Vector2 size => new(width, height);
-        public Vector2 center => new(x + width / 2, y + height / 2);
         public override string ToString()
             => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
