@@ -41,9 +41,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
-        {
-            return original.CloneUnder(parent, worldPositionStays);
-        }
+            => original.CloneUnder(parent, worldPositionStays);
 
         // The runner calls this once a frame, after the mods.
         internal static void EndFrame()
