@@ -15,6 +15,7 @@ using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.Map;
 using MelonLoader;
 using S1API.PhoneApp;
+using S1API.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
@@ -154,20 +155,20 @@ namespace Game
             var hud = Screen("HUD");
             hud.AddComponent<HUD>().canvas = hud.GetComponent<Canvas>();
             var phone = Screen("Phone");
-            var home = S1API.UI.UIFactory.Panel("HomeScreen", phone.transform, new Color(0.1f, 0.1f, 0.1f), new Vector2(1, 0), new Vector2(1, 0));
+            var home = UIFactory.Panel("HomeScreen", phone.transform, new Color(0.1f, 0.1f, 0.1f), new Vector2(1, 0), new Vector2(1, 0));
             var homeRt = home.GetComponent<RectTransform>();
             homeRt.pivot = new Vector2(1, 0); homeRt.sizeDelta = new Vector2(420, 120); homeRt.anchoredPosition = new Vector2(-20, 20);
 
             // The map app, closed: its content is px units square; the picture is a blank placeholder.
             var app = Screen("MapApp").AddComponent<MapApp>();
             app.gameObject.SetActive(false);
-            app.ContentRect = Ui("Content", app.transform);
+            app.ContentRect = UIFactory.Make("Content", app.transform);
             app.ContentRect.sizeDelta = new Vector2(px, px);
             var tex = new Texture2D(px, px, TextureFormat.RGBA32, false);
             app.MainMapSprite = Sprite.Create(tex, new Rect(0, 0, px, px), new Vector2(0.5f, 0.5f));
-            app.BackgroundImage = Fill(Ui("Background", app.ContentRect)).gameObject.AddComponent<Image>();
+            app.BackgroundImage = UIFactory.Fill(UIFactory.Make("Background", app.ContentRect)).gameObject.AddComponent<Image>();
             app.BackgroundImage.sprite = app.MainMapSprite;
-            app.PoIContainer = Fill(Ui("PoIContainer", app.ContentRect));
+            app.PoIContainer = UIFactory.Fill(UIFactory.Make("PoIContainer", app.ContentRect));
             var icon = Sprite.Create(new Texture2D(16, 16, TextureFormat.RGBA32, false), new Rect(0, 0, 16, 16), new Vector2(0.5f, 0.5f));
 
             var world = new GameObject("Map");
@@ -185,10 +186,10 @@ namespace Game
                     case "place":
                         var poi = Thing(l[1], At(l, 2)).AddComponent<POI>();
                         poi.MainText = l[1];
-                        poi.UI = Ui(l[1], app.PoIContainer);
+                        poi.UI = UIFactory.Make(l[1], app.PoIContainer);
                         poi.UI.sizeDelta = new Vector2(40, 40);
                         poi.UI.anchoredPosition = mpu.GetMapPosition(At(l, 2));
-                        poi.IconContainer = Ui("IconContainer", poi.UI);
+                        poi.IconContainer = UIFactory.Make("IconContainer", poi.UI);
                         poi.IconContainer.sizeDelta = new Vector2(30, 30);
                         poi.IconContainer.gameObject.AddComponent<Image>().sprite = icon;
                         break;
@@ -234,22 +235,9 @@ namespace Game
         static GameObject Screen(string name)
         {
             var g = new GameObject(name);
-            Fill(g.AddComponent<RectTransform>());
+            UIFactory.Fill(g.AddComponent<RectTransform>());
             g.AddComponent<Canvas>();
             return g;
-        }
-
-        static RectTransform Ui(string name, Transform parent)
-        {
-            var g = new GameObject(name);
-            g.transform.SetParent(parent, false);
-            return g.AddComponent<RectTransform>();
-        }
-
-        static RectTransform Fill(RectTransform rt)
-        {
-            rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.sizeDelta = Vector2.zero;
-            return rt;
         }
 
         // Each shown object under the first shown one named so (default: all): its path; for UI, the centre and

@@ -72,17 +72,19 @@ namespace S1API.UI
 {
     public static class UIFactory
     {
-        static RectTransform Make(string name, Transform parent)
+        // Also used by the game runner for the game's own UI.
+        internal static RectTransform Make(string name, Transform parent)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             return go.AddComponent<RectTransform>();
         }
 
-        static void Fill(RectTransform rt)
+        internal static RectTransform Fill(RectTransform rt)
         {
             rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one;
             rt.sizeDelta = Vector2.zero; rt.anchoredPosition = Vector2.zero;
+            return rt;
         }
 
         public static GameObject Panel(string name, Transform parent, Color bgColor, Vector2? anchorMin = null,
