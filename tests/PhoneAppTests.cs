@@ -45,9 +45,9 @@ public class PhoneAppTests
     }
 
     [Fact]
-    public void Tapping_the_map_drops_the_pin_where_tapped_and_outside_it_drops_none()
+    public void Tapping_the_map_drops_the_pin_where_tapped_and_outside_it_or_on_a_button_over_it_drops_none()
     {
-        var o = Run(Open + "tap 1000 400\nframes 2\ndump Pin\nclick Clear pin\ntap 1400 300\nframes 40\ndump PinText\n");
+        var o = Run(Open + "tap 1000 400\nframes 2\ndump Pin\nclick Clear pin\ntap 1400 300\ntap 1128 882\nframes 40\ndump PinText\n");
         var pin = Dumped(o, "Pin").Single();
         Assert.Equal((1000f, 400f), (pin.X, pin.Y - 0.4f * pin.H), new Near());
         Assert.Equal("No pin. Tap the map or pick a place.", Dumped(o, "PinText").Single().Text);

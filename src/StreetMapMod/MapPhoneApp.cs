@@ -43,6 +43,7 @@ namespace StreetMapMod
         private bool _built, _centred;
         private Vector2 _downAt;
         private bool _down;
+        private readonly System.Collections.Generic.List<RectTransform> _btns = new System.Collections.Generic.List<RectTransform>();
 
         private float _iconPx;
 
@@ -224,6 +225,7 @@ namespace StreetMapMod
             grt.anchorMin = grt.anchorMax = anchor;
             grt.pivot = new Vector2(0.5f, 0.5f);
             grt.anchoredPosition = pos;
+            _btns.Add(grt);
             // Labels of one or two characters get the larger font.
             t.fontSize = label.Length <= 2 ? 22 : 15;
             // Each click is wrapped so a throwing handler is only logged.
@@ -386,9 +388,9 @@ namespace StreetMapMod
 
             if (InputUtil.MouseDown(0))
             {
-                // A press only arms a tap when it starts over the map, so a press that begins on
-                // the side panel never drops a pin.
-                _down = Over(_view, mp);
+                // A press only arms a tap when it starts over the map and off the buttons floating
+                // on it, so a press that begins on the side panel or a button never drops a pin.
+                _down = Over(_view, mp) && !_btns.Exists(b => Over(b, mp));
                 _downAt = mp;
             }
             if (_down && !InputUtil.MouseHeld(0))

@@ -360,7 +360,7 @@ internal static class Minimap
             ic.Rt.anchoredPosition = v;
         }
         // forget places that are gone (new map)
-        if (PlaceIcons.Count > live.Count)
+        if (!live.IsSupersetOf(PlaceIcons.Keys))
         {
             // Keys are copied first because entries are removed inside the loop.
             foreach (var pl in new List<MapData.Place>(PlaceIcons.Keys))
