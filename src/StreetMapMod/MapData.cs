@@ -218,15 +218,15 @@ static class MapData
         if (pl?.Src == null) return null;
         try
         {
-            var done = Object.Instantiate(pl.Src, parent, false);
-            done.name = "SM_Icon"; done.SetActive(true);
-            foreach (var g in done.GetComponentsInChildren<Graphic>(true)) g.raycastTarget = false;
-            foreach (var sel in done.GetComponentsInChildren<Selectable>(true)) sel.enabled = false;
+            var copy = Object.Instantiate(pl.Src, parent, false);
+            copy.name = "SM_Icon"; copy.SetActive(true);
+            foreach (var g in copy.GetComponentsInChildren<Graphic>(true)) g.raycastTarget = false;
+            foreach (var sel in copy.GetComponentsInChildren<Selectable>(true)) sel.enabled = false;
             // Nested canvases and raycasters are removed so the copy takes no clicks of its own.
-            foreach (var rc in done.GetComponentsInChildren<GraphicRaycaster>(true)) Object.Destroy(rc);
-            foreach (var cv in done.GetComponentsInChildren<Canvas>(true)) Object.Destroy(cv);
+            foreach (var rc in copy.GetComponentsInChildren<GraphicRaycaster>(true)) Object.Destroy(rc);
+            foreach (var cv in copy.GetComponentsInChildren<Canvas>(true)) Object.Destroy(cv);
 
-            var target = done.GetComponent<RectTransform>();
+            var target = copy.GetComponent<RectTransform>();
             var src = pl.Src.GetComponent<RectTransform>();
             if (target != null && src != null)
             {
@@ -245,7 +245,7 @@ static class MapData
                 target.anchoredPosition = -(Vector2)b.center * scale;
                 if (!_sizeLogged) { _sizeLogged = true; Core.Log.Msg($"Street Map: map markers are {sz.x:0}x{sz.y:0}, show {b.size.x:0}x{b.size.y:0} (all boxes {Measure(src, false).size.x:0}), drawn at {size:0}."); }
             }
-            return done;
+            return copy;
         }
         catch { return null; }
     }
@@ -292,22 +292,22 @@ static class MapData
                 if (poi == null || !poi.isActiveAndEnabled) continue;
                 // Markers anywhere under the local player's root object are skipped.
                 if (pl != null && poi.transform.IsChildOf(pl.transform.root)) continue;     // yourself
-                if (!keep.TryGetValue(poi.Pointer, out var pl2)) pl2 = new Place { Poi = poi };
-                try { pl2.Name = poi.MainText; } catch { }
-                if (string.IsNullOrEmpty(pl2.Name)) { try { pl2.Name = poi.DefaultMainText; } catch { } }
+                if (!keep.TryGetValue(poi.Pointer, out var place)) place = new Place { Poi = poi };
+                try { place.Name = poi.MainText; } catch { }
+                if (string.IsNullOrEmpty(place.Name)) { try { place.Name = poi.DefaultMainText; } catch { } }
                 try
                 {
                     var ic = poi.IconContainer;
-                    pl2.Src = ic != null ? ic.gameObject : null;
+                    place.Src = ic != null ? ic.gameObject : null;
                     // The icon is looked up only once per Place. Src is refreshed every time.
-                    if (pl2.Icon == null && ic != null)
-                    { foreach (var img in ic.GetComponentsInChildren<Image>(true)) if (img != null && img.sprite != null) { pl2.Icon = img.sprite; break; } }
+                    if (place.Icon == null && ic != null)
+                    { foreach (var img in ic.GetComponentsInChildren<Image>(true)) if (img != null && img.sprite != null) { place.Icon = img.sprite; break; } }
                 }
                 catch { }
                 // The name check comes after the icon lookup, so a "You" marker is never listed
                 // even if it sits outside the player's hierarchy.
-                if (pl2.Name == "You") continue;         // self marker and its title
-                Places.Add(pl2);
+                if (place.Name == "You") continue;         // self marker and its title
+                Places.Add(place);
             }
         }
         catch { }
