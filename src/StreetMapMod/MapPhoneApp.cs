@@ -29,7 +29,7 @@ namespace StreetMapMod
         private ScrollRect _scroll;
         private Image _me;
         private Image _pin;
-        private readonly System.Collections.Generic.Dictionary<MapData.Place, (RectTransform go, float placed, bool sprite)> _icons 
+        private readonly System.Collections.Generic.Dictionary<MapData.Place, (RectTransform rt, float placed, bool sprite)> _icons 
             = new System.Collections.Generic.Dictionary<MapData.Place, (RectTransform, float, bool)>();
         private float _zoom = 1f;
 
@@ -100,8 +100,7 @@ namespace StreetMapMod
             _content.anchorMax = _content.anchorMin = new Vector2(0.5f, 0.5f);
             _content.pivot = new Vector2(0.5f, 0.5f);
 
-            var rawImage = _content.gameObject.AddComponent<RawImage>();
-            _mapImg = rawImage;
+            _mapImg = _content.gameObject.AddComponent<RawImage>();
             _mapImg.color = Color.white;
 
             _marks = Gfx.Rect("SMMarks", _content);
@@ -135,11 +134,11 @@ namespace StreetMapMod
 
             // ----- Side panel (right) -----
             var side = S1API.UI.UIFactory.Panel("SMSide", bg.transform, Panel, null, null, false);
-            var srtSide = side.GetComponent<RectTransform>();
-            srtSide.anchorMin = new Vector2(0.68f, 0f);
-            srtSide.anchorMax = new Vector2(1f, 1f);
-            srtSide.offsetMin = new Vector2(5, 10);
-            srtSide.offsetMax = new Vector2(-10, -10);
+            var sideRt = side.GetComponent<RectTransform>();
+            sideRt.anchorMin = new Vector2(0.68f, 0f);
+            sideRt.anchorMax = new Vector2(1f, 1f);
+            sideRt.offsetMin = new Vector2(5, 10);
+            sideRt.offsetMax = new Vector2(-10, -10);
 
             Top(S1API.UI.UIFactory.Text("Title", "STREET MAP", side.transform, 24,
                 TextAnchor.UpperLeft, FontStyle.Bold).rectTransform, -8, 30);
@@ -161,17 +160,17 @@ namespace StreetMapMod
                 TextAnchor.UpperLeft);
             hint.color = Sub;
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
-            var hint_rt = hint.rectTransform;
-            hint_rt.anchorMin = new Vector2(0, 1);
-            hint_rt.anchorMax = new Vector2(1, 1);
-            hint_rt.pivot = new Vector2(0, 1);
-            hint_rt.offsetMin = new Vector2(12, 0);
-            hint_rt.offsetMax = new Vector2(-130, 0);
-            hint_rt.anchoredPosition = new Vector2(12, -120);
+            var hintRt = hint.rectTransform;
+            hintRt.anchorMin = new Vector2(0, 1);
+            hintRt.anchorMax = new Vector2(1, 1);
+            hintRt.pivot = new Vector2(0, 1);
+            hintRt.offsetMin = new Vector2(12, 0);
+            hintRt.offsetMax = new Vector2(-130, 0);
+            hintRt.anchoredPosition = new Vector2(12, -120);
             // With pivot x 0 these give left 12 and right -130, matching the offsets. That keeps
             // the text clear of the 110-wide Clear pin button centred 62 px from the right, which
             // spans -117..-7.
-            hint_rt.sizeDelta = new Vector2(-142, 32);
+            hintRt.sizeDelta = new Vector2(-142, 32);
 
             var head = S1API.UI.UIFactory.Text("PlacesHead", "PLACES", side.transform, 16,
                 TextAnchor.UpperLeft, FontStyle.Bold);
@@ -323,14 +322,14 @@ namespace StreetMapMod
                 if (pl.Poi == null) continue;
                 keep.Add(pl);
                 _icons.TryGetValue(pl, out var cell);
-                // A missing entry comes back as the default tuple with go null, so it counts as
+                // A missing entry comes back as the default tuple with rt null, so it counts as
                 // fresh. A place that fell back to a dot re-runs MakeIcon after 3 s; a picture
                 // icon is rebuilt after 20 s.
-                bool fresh = cell.go == null || Time.unscaledTime - cell.placed
+                bool fresh = cell.rt == null || Time.unscaledTime - cell.placed
                              > (cell.sprite ? 20f : 3f);     // picture icons are rebuilt less often
                 if (fresh || sized)
                 {
-                    if (cell.go != null) Object.Destroy(cell.go.gameObject);
+                    if (cell.rt != null) Object.Destroy(cell.rt.gameObject);
                     var slot = Gfx.Rect("Place", _marks);   // one per place
                     slot.sizeDelta = new Vector2(px, px);
                     bool sprite = MapData.MakeIcon(pl, slot, px * 1.75f) != null;
@@ -341,14 +340,14 @@ namespace StreetMapMod
                 }
                 // Repositioned on every pass, not just on rebuild. A place whose position lookup
                 // throws keeps its last spot instead of stopping the loop.
-                try { Place(cell.go, MapData.Uv(pl.Poi.transform.position)); } catch { }
+                try { Place(cell.rt, MapData.Uv(pl.Poi.transform.position)); } catch { }
             }
             // Iterate a copy of the keys, because removing from the dictionary while enumerating
             // it throws.
             foreach (var pl in new System.Collections.Generic.List<MapData.Place>(_icons.Keys))
             {
                 if (keep.Contains(pl)) continue;
-                if (_icons[pl].go != null) Object.Destroy(_icons[pl].go.gameObject);
+                if (_icons[pl].rt != null) Object.Destroy(_icons[pl].rt.gameObject);
                 _icons.Remove(pl);
             }
 
@@ -509,14 +508,14 @@ namespace StreetMapMod
                 .ToList();
             foreach (var pl in places)
             {
-                var it = new GameObject("Row");
-                it.transform.SetParent(_list, false);
-                it.AddComponent<RectTransform>();
-                var le = it.AddComponent<LayoutElement>();
+                var row = new GameObject("Row");
+                row.transform.SetParent(_list, false);
+                row.AddComponent<RectTransform>();
+                var le = row.AddComponent<LayoutElement>();
                 le.preferredHeight = 52;
                 le.minHeight = 52;
-                it.AddComponent<Image>().color = RowBg;
-                var rowBtn = it.AddComponent<Button>();
+                row.AddComponent<Image>().color = RowBg;
+                var rowBtn = row.AddComponent<Button>();
                 float d = Vector3.Distance(here, pl.Poi.transform.position);
                 // Collapse newlines: the name is a single line of text, and a
                 // newline in it left that row with a stray blank line.
@@ -525,7 +524,7 @@ namespace StreetMapMod
                 var title = S1API.UI.UIFactory.Text(
                     "Name",
                     name + "\n<size=14><color=#9fb3b8>" + (d >= 1000 ? (d / 1000).ToString("0.0") + " km" : d.ToString("0") + " m") + " away</color></size>",
-                    it.transform,
+                    row.transform,
                     15,
                     TextAnchor.MiddleLeft);
                 title.supportRichText = true;
@@ -564,51 +563,51 @@ namespace StreetMapMod
         /// <summary>Updates the app; does nothing while it's closed.</summary>
         public static void Tick()
         {
-            var a = _instance;
-            if (a == null || !a._built) return;
+            var app = _instance;
+            if (app == null || !app._built) return;
 
             bool open = false;
-            try { open = a.IsOpen(); } catch { }
+            try { open = app.IsOpen(); } catch { }
             // Closing clears the state so the next open re-centres on the player, and a press held
             // while closing never completes as a tap.
-            if (!open) { a._centred = false; a._down = false; return; }
+            if (!open) { app._centred = false; app._down = false; return; }
 
-            if (!MapData.Ready) { a._where.text = "Reading the town map..."; return; }
+            if (!MapData.Ready) { app._where.text = "Reading the town map..."; return; }
 
-            if (a._mapImg.texture == null)
+            if (app._mapImg.texture == null)
             {
-                a._mapImg.texture = MapData.Tex;
-                a._mapImg.uvRect = MapData.TexUv;
+                app._mapImg.texture = MapData.Tex;
+                app._mapImg.uvRect = MapData.TexUv;
             }
 
-            if (!a._centred)
+            if (!app._centred)
             {
-                a._centred = true;
-                a._content.sizeDelta = a.MapSize;
+                app._centred = true;
+                app._content.sizeDelta = app.MapSize;
                 // Open zoomed in a little, centred on the player.
-                a.SetZoom(a._zoom < 1.01f ? 2.5f : a._zoom, false);
-                a.CentreOnMe();
+                app.SetZoom(app._zoom < 1.01f ? 2.5f : app._zoom, false);
+                app.CentreOnMe();
                 // Zeroing both timers makes icons, side text and the list all refresh on this same
                 // tick.
-                a._nextMarks = 0;
-                a._nextList = 0;
+                app._nextMarks = 0;
+                app._nextList = 0;
             }
 
-            a.UpdateMe();
-            a.UpdateTap();
+            app.UpdateMe();
+            app.UpdateTap();
 
             // Unscaled time, so the refresh keeps running when the game's time scale changes.
             // Icons and side text refresh every 0.5 s, the list every 5 s.
-            if (Time.unscaledTime >= a._nextMarks)
+            if (Time.unscaledTime >= app._nextMarks)
             {
-                a._nextMarks = Time.unscaledTime + 0.5f;
-                a.UpdateMarks();
-                a.RefreshSide();
+                app._nextMarks = Time.unscaledTime + 0.5f;
+                app.UpdateMarks();
+                app.RefreshSide();
             }
-            if (Time.unscaledTime >= a._nextList)
+            if (Time.unscaledTime >= app._nextList)
             {
-                a._nextList = Time.unscaledTime + 5f;
-                a.RefreshList();
+                app._nextList = Time.unscaledTime + 5f;
+                app.RefreshList();
             }
         }
     }
