@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -16,8 +17,7 @@ namespace StreetMapMod
     /// zoom it, see where you are, drop a pin, and pick a place out of a list
     /// to head for.
     /// </summary>
-    public sealed class MapPhoneApp : 
-        S1API.PhoneApp.PhoneApp
+    public sealed class MapPhoneApp : PhoneApp
     {
         private static MapPhoneApp _instance;
 
@@ -29,8 +29,8 @@ namespace StreetMapMod
         private ScrollRect _scroll;
         private Image _me;
         private Image _pin;
-        private readonly System.Collections.Generic.Dictionary<MapData.Place, (RectTransform rt, float placed, bool sprite)> _icons 
-            = new System.Collections.Generic.Dictionary<MapData.Place, (RectTransform, float, bool)>();
+        private readonly Dictionary<MapData.Place, (RectTransform rt, float placed, bool sprite)> _icons
+            = new Dictionary<MapData.Place, (RectTransform, float, bool)>();
         private float _zoom = 1f;
 
         // Side panel.
@@ -43,7 +43,7 @@ namespace StreetMapMod
         private bool _built, _centred;
         private Vector2 _downAt;
         private bool _down;
-        private readonly System.Collections.Generic.List<RectTransform> _btns = new System.Collections.Generic.List<RectTransform>();
+        private readonly List<RectTransform> _btns = new List<RectTransform>();
 
         private float _iconPx;
 
@@ -80,7 +80,7 @@ namespace StreetMapMod
 
         private void Build(GameObject container)
         {
-            var bg = S1API.UI.UIFactory.Panel("SMPanel", container.transform, Bg, null, null, true);
+            var bg = UIFactory.Panel("SMPanel", container.transform, Bg, null, null, true);
 
             // ----- Map window (left, pannable + zoomable) -----
             var viewGo = new GameObject("SMView");
@@ -133,22 +133,22 @@ namespace StreetMapMod
                 () => CentreOnMe());
 
             // ----- Side panel (right) -----
-            var side = S1API.UI.UIFactory.Panel("SMSide", bg.transform, Panel, null, null, false);
+            var side = UIFactory.Panel("SMSide", bg.transform, Panel, null, null, false);
             var sideRt = side.GetComponent<RectTransform>();
             sideRt.anchorMin = new Vector2(0.68f, 0f);
             sideRt.anchorMax = new Vector2(1f, 1f);
             sideRt.offsetMin = new Vector2(5, 10);
             sideRt.offsetMax = new Vector2(-10, -10);
 
-            Top(S1API.UI.UIFactory.Text("Title", "STREET MAP", side.transform, 24,
+            Top(UIFactory.Text("Title", "STREET MAP", side.transform, 24,
                 TextAnchor.UpperLeft, FontStyle.Bold).rectTransform, -8, 30);
 
-            _where = S1API.UI.UIFactory.Text("Where", "", side.transform, 16, TextAnchor.UpperLeft);
+            _where = UIFactory.Text("Where", "", side.transform, 16, TextAnchor.UpperLeft);
             _where.color = Sub;
             _where.supportRichText = true;
             _where.horizontalOverflow = HorizontalWrapMode.Wrap;
             Top(_where.rectTransform, -38, 40);
-            _pinText = S1API.UI.UIFactory.Text("PinText", "", side.transform, 15, TextAnchor.UpperLeft);
+            _pinText = UIFactory.Text("PinText", "", side.transform, 15, TextAnchor.UpperLeft);
             _pinText.color = new Color(1f, 0.60f, 0.55f);
             _pinText.supportRichText = true;
             _pinText.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -156,7 +156,7 @@ namespace StreetMapMod
 
             Btn(side.transform, "Clear pin", Red, 110, 30, new Vector2(1, 1), new Vector2(-62, -132),
                 () => { Waypoint.Clear(); RefreshSide(); });
-            var hint = S1API.UI.UIFactory.Text("Hint", "Tap the map to drop a pin.", side.transform, 14,
+            var hint = UIFactory.Text("Hint", "Tap the map to drop a pin.", side.transform, 14,
                 TextAnchor.UpperLeft);
             hint.color = Sub;
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
@@ -172,12 +172,12 @@ namespace StreetMapMod
             // spans -117..-7.
             hintRt.sizeDelta = new Vector2(-142, 32);
 
-            var head = S1API.UI.UIFactory.Text("PlacesHead", "PLACES", side.transform, 16,
+            var head = UIFactory.Text("PlacesHead", "PLACES", side.transform, 16,
                 TextAnchor.UpperLeft, FontStyle.Bold);
             head.color = new Color(0.45f, 0.85f, 0.90f);
             Top(head.rectTransform, -158, 22);
 
-            _list = S1API.UI.UIFactory.ScrollableVerticalList(
+            _list = UIFactory.ScrollableVerticalList(
                 "SMList", side.transform, out _listScroll);
             var listScrollRt = _listScroll.GetComponent<RectTransform>();
             if (listScrollRt != null)
@@ -217,9 +217,9 @@ namespace StreetMapMod
         }
 
         private (GameObject, Button, Text) Btn(Transform parent, string label, Color c, float w, float h,
-            Vector2 anchor, Vector2 pos, System.Action click)
+            Vector2 anchor, Vector2 pos, Action click)
         {
-            var (go, b, t) = S1API.UI.UIFactory.ButtonWithLabel("Btn", label, parent, c, w, h);
+            var (go, b, t) = UIFactory.ButtonWithLabel("Btn", label, parent, c, w, h);
             var grt = go.GetComponent<RectTransform>();
             grt.anchorMin = grt.anchorMax = anchor;
             grt.pivot = new Vector2(0.5f, 0.5f);
@@ -316,7 +316,7 @@ namespace StreetMapMod
                 _pin.rectTransform.sizeDelta = new Vector2(px * 1.2f, px * 1.2f);
             }
 
-            var keep = new System.Collections.Generic.HashSet<MapData.Place>();
+            var keep = new HashSet<MapData.Place>();
             foreach (var pl in MapData.Places)
             {
                 if (pl.Poi == null) continue;
@@ -344,7 +344,7 @@ namespace StreetMapMod
             }
             // Iterate a copy of the keys, because removing from the dictionary while enumerating
             // it throws.
-            foreach (var pl in new System.Collections.Generic.List<MapData.Place>(_icons.Keys))
+            foreach (var pl in new List<MapData.Place>(_icons.Keys))
             {
                 if (keep.Contains(pl)) continue;
                 if (_icons[pl].rt != null) Object.Destroy(_icons[pl].rt.gameObject);
@@ -521,7 +521,7 @@ namespace StreetMapMod
                 // newline in it left that row with a stray blank line.
                 string name = (pl.Name ?? "").Replace("\n", " ").Trim();
                 // Name on top, distance below and smaller.
-                var title = S1API.UI.UIFactory.Text(
+                var title = UIFactory.Text(
                     "Name",
                     name + "\n<size=14><color=#9fb3b8>" + (d >= 1000 ? (d / 1000).ToString("0.0") + " km" : d.ToString("0") + " m") + " away</color></size>",
                     row.transform,
@@ -555,7 +555,7 @@ namespace StreetMapMod
                 }, rowBtn.onClick);
             }
             // The placeholder only appears when there are no places to list.
-            if (places.Count == 0) S1API.UI.UIFactory.Text("None", "No places on the map yet.", _list.transform, 14, TextAnchor.MiddleLeft).color = Sub;
+            if (places.Count == 0) UIFactory.Text("None", "No places on the map yet.", _list.transform, 14, TextAnchor.MiddleLeft).color = Sub;
         }
 
         // ----- Driver -----
