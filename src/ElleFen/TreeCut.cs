@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using MelonLoader;
 using Il2CppScheduleOne.Map;
 
 namespace ElleFen

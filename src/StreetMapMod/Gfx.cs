@@ -1,10 +1,7 @@
 using System;
-using System.Linq;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.UI;
-using Il2CppScheduleOne.PlayerScripts;
 
 namespace StreetMapMod
 {

@@ -21,9 +21,3 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public static implicit operator Il2CppStructArray<T>(T[] items) => new(items);
     }
 }
-
-namespace Il2CppInterop.Runtime.Injection
-{
-    // Only the namespace is used (Gfx.cs has a using for it); nothing is injected here.
-    public static class ClassInjector { }
-}

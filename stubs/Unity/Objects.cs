@@ -1,5 +1,4 @@
 // Stand-in for Unity (UnityEngine): objects, the GameObject hierarchy, components and transforms.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Il2CppInterop.Runtime.InteropTypes;
