@@ -316,7 +316,6 @@ internal static class Minimap
         _north.anchoredPosition = nv * (r - 2f);
 
         // named places, near you, with a little shape for each one
-        int n = 0;
         // Anything beyond 8 px inside the rim counts as off the map: 122 px on a 260 px map.
         float margin = r - 8f;
         // Every place that still has a Poi this frame. Icons of places not in here get dropped
@@ -331,8 +330,7 @@ internal static class Minimap
             try { v = ToFrame(pl.Poi.transform.position); } catch { continue; }
             bool near = v.sqrMagnitude <= margin * margin;
 
-            Icon ic;
-            PlaceIcons.TryGetValue(pl, out ic);
+            PlaceIcons.TryGetValue(pl, out var ic);
 
             if (!near)
             {
@@ -372,7 +370,7 @@ internal static class Minimap
         }
 
         // police near you
-        n = 0;
+        int n = 0;
         if (StreetMapCore.Police?.Value ?? true)
         {
             // Flips three times a second: blue for the first half of each third.
