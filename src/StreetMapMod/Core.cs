@@ -10,5 +10,5 @@ internal static class Core
     /// </summary>
     public static MelonLogger.Instance Log;
 
-    public static void Init(MelonLogger.Instance l) => Log = l;
+    public static void Init(MelonLogger.Instance log) => Log = log;
 }
